@@ -53,15 +53,15 @@ namespace SVNCleaner
             {
                 // The log is named after the last path segment, leading backslash included, so
                 // "C:\work\proj" logs to "\proj.txt" inside the log folder.
-                error_log_name = args[1].Substring(args[1].LastIndexOf('\\')) + ".txt";
-                error_log_path = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + "\\SVN Cleaner\\Logs";
+                error_log_name = args[1].Substring(args[1].LastIndexOf(Path.DirectorySeparatorChar)) + ".txt";
+                error_log_path = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + Path.DirectorySeparatorChar + "SVN Cleaner" + Path.DirectorySeparatorChar + "Logs";
                 if (!Directory.Exists(error_log_path))
                 {
                     Directory.CreateDirectory(error_log_path);
                 }
                 // Opened in append mode so each failure adds an entry instead of replacing older
                 // ones.
-                error_log_stream = new StreamWriter(error_log_path + "\\" + error_log_name, true);
+                error_log_stream = new StreamWriter(error_log_path + Path.DirectorySeparatorChar + error_log_name, true);
                 error_log_stream.WriteLine(Environment.NewLine + DateTime.Now.ToString());
                 error_log_stream.WriteLine("Message: " + e.Message);
                 error_log_stream.WriteLine("Source: " + e.Source);
@@ -81,7 +81,7 @@ namespace SVNCleaner
             string[] files = Directory.GetFiles(directory, "*", SearchOption.AllDirectories);
             foreach (string file in files)
             {
-                if (file.Contains("\\.svn"))
+                if (file.Contains(Path.DirectorySeparatorChar + ".svn"))
                 {
                     // Files inside .svn folders are cleared to Normal so the recursive delete
                     // below isn't stopped by read-only files.
@@ -118,7 +118,7 @@ namespace SVNCleaner
             {
                 // A plain, case-sensitive text match against the path as typed decides what counts
                 // as inside the root .svn folder.
-                if (!file.Contains(directory + "\\.svn"))
+                if (!file.Contains(directory + Path.DirectorySeparatorChar + ".svn"))
                 {
                     File.SetAttributes(file, FileAttributes.Normal);
                     File.Delete(file);
@@ -131,7 +131,7 @@ namespace SVNCleaner
             {
                 // Parents are listed before their children, so children may already be gone when
                 // reached.
-                if (Directory.Exists(subdir) && !subdir.Contains(directory + "\\.svn"))
+                if (Directory.Exists(subdir) && !subdir.Contains(directory + Path.DirectorySeparatorChar + ".svn"))
                 {
                     Directory.Delete(subdir, true);
                 }
@@ -147,14 +147,14 @@ namespace SVNCleaner
             foreach (string subdir in subdirs)
             {
                 // 1) Go into each subdir's .svn\text-base folder and get all files in there
-                string[] file_paths = Directory.GetFiles(subdir + "\\text-base");
+                string[] file_paths = Directory.GetFiles(subdir + Path.DirectorySeparatorChar + "text-base");
                 foreach (string file_path in file_paths)
                 {
                     // 2) Create a new file_name by getting rid of the .svn-base suffix
-                    string file_path_desired = file_path.Substring(file_path.LastIndexOf("\\"), file_path.IndexOf(".svn-base") - file_path.LastIndexOf("\\"));
+                    string file_path_desired = file_path.Substring(file_path.LastIndexOf(Path.DirectorySeparatorChar), file_path.IndexOf(".svn-base") - file_path.LastIndexOf(Path.DirectorySeparatorChar));
 
                     // 3) Remove the working copy of that file from the directory
-                    File.Delete( subdir.Substring(0, subdir.IndexOf("\\.svn")) + "\\" + file_path_desired );
+                    File.Delete( subdir.Substring(0, subdir.IndexOf(Path.DirectorySeparatorChar + ".svn")) + Path.DirectorySeparatorChar + file_path_desired );
                 }
             }
         }

@@ -85,5 +85,51 @@ namespace SVNCleaner.Tests
             Assert.DoesNotContain("Successfully", output);
             Assert.Equal(working_copy_files, Files(root_directory));
         }
+
+        [Fact]
+        public void RemoveAllButRootSvnKeepsOnlyTheRootSvnFolder()
+        {
+            string directory = Path.Combine(root_directory, "copy");
+            MakeWorkingCopy(directory);
+
+            // The folder above the working copy has no root .svn folder of its own
+            Run("-removeallbutrootsvn", root_directory);
+            Assert.Equal(working_copy_files.Select(file => "copy/" + file), Files(root_directory));
+
+            Run("-removeallbutrootsvn", directory);
+            Assert.Equal(new[] { ".svn/text-base/a.txt.svn-base", ".svn/text-base/b.txt.svn-base" }, Files(directory));
+            Assert.Equal(new[] { Path.Combine(directory, ".svn") }, Directory.GetDirectories(directory));
+        }
+
+        [Fact]
+        public void RemoveRepoFilesDeletesTheFilesThatHavePristineCopies()
+        {
+            MakeWorkingCopy(root_directory);
+
+            Run("-removerepofiles", root_directory);
+
+            Assert.Equal(new[] { ".svn/text-base/a.txt.svn-base", ".svn/text-base/b.txt.svn-base", "new.txt", "sub/.svn/text-base/c.txt.svn-base" }, Files(root_directory));
+        }
+
+        [Fact]
+        public void ErrorsAreAppendedToTheLogNamedAfterTheDirectory()
+        {
+            char separator = Path.DirectorySeparatorChar;
+            string log_file = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + separator + "SVN Cleaner" + separator + "Logs" + separator + separator + Path.GetFileName(root_directory) + ".txt";
+            Directory.CreateDirectory(Path.Combine(root_directory, ".svn"));
+            try
+            {
+                Run("-removerepofiles", root_directory);
+                Run("-removerepofiles", root_directory);
+
+                string[] messages = File.ReadAllLines(log_file).Where(line => line.StartsWith("Message: ")).ToArray();
+                Assert.Equal(2, messages.Length);
+                Assert.All(messages, message => Assert.Contains(Path.Combine(root_directory, ".svn", "text-base"), message));
+            }
+            finally
+            {
+                File.Delete(log_file);
+            }
+        }
     }
 }
