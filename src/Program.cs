@@ -51,17 +51,29 @@ namespace SVNCleaner
             }
             catch (Exception e)
             {
+                // The error is shown and the exit code marks the failure; the log keeps the details
+                Console.WriteLine("The action failed: " + e.Message);
+                Environment.ExitCode = 1;
                 // The log is named after the last path segment, leading backslash included, so
                 // "C:\work\proj" logs to "\proj.txt" inside the log folder.
-                error_log_name = args[1].Substring(args[1].LastIndexOf(Path.DirectorySeparatorChar)) + ".txt";
+                error_log_name = Path.DirectorySeparatorChar + Path.GetFileName(args[1]) + ".txt";
                 error_log_path = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + Path.DirectorySeparatorChar + "SVN Cleaner" + Path.DirectorySeparatorChar + "Logs";
-                if (!Directory.Exists(error_log_path))
+                try
                 {
-                    Directory.CreateDirectory(error_log_path);
+                    if (!Directory.Exists(error_log_path))
+                    {
+                        Directory.CreateDirectory(error_log_path);
+                    }
+                    // Opened in append mode so each failure adds an entry instead of replacing older
+                    // ones.
+                    error_log_stream = new StreamWriter(error_log_path + Path.DirectorySeparatorChar + error_log_name, true);
                 }
-                // Opened in append mode so each failure adds an entry instead of replacing older
-                // ones.
-                error_log_stream = new StreamWriter(error_log_path + Path.DirectorySeparatorChar + error_log_name, true);
+                catch (UnauthorizedAccessException log_error)
+                {
+                    // A user without the rights to write under Program Files gets the message above alone
+                    Console.WriteLine("The error log couldn't be written: " + log_error.Message);
+                    return;
+                }
                 error_log_stream.WriteLine(Environment.NewLine + DateTime.Now.ToString());
                 error_log_stream.WriteLine("Message: " + e.Message);
                 error_log_stream.WriteLine("Source: " + e.Source);
@@ -118,7 +130,7 @@ namespace SVNCleaner
             {
                 // A plain, case-sensitive text match against the path as typed decides what counts
                 // as inside the root .svn folder.
-                if (!file.Contains(directory + Path.DirectorySeparatorChar + ".svn"))
+                if (!file.Contains(Path.Combine(directory, ".svn")))
                 {
                     File.SetAttributes(file, FileAttributes.Normal);
                     File.Delete(file);
@@ -131,7 +143,7 @@ namespace SVNCleaner
             {
                 // Parents are listed before their children, so children may already be gone when
                 // reached.
-                if (Directory.Exists(subdir) && !subdir.Contains(directory + Path.DirectorySeparatorChar + ".svn"))
+                if (Directory.Exists(subdir) && !subdir.Contains(Path.Combine(directory, ".svn")))
                 {
                     Directory.Delete(subdir, true);
                 }

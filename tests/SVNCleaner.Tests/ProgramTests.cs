@@ -99,6 +99,12 @@ namespace SVNCleaner.Tests
             Run("-removeallbutrootsvn", directory);
             Assert.Equal(new[] { ".svn/text-base/a.txt.svn-base", ".svn/text-base/b.txt.svn-base" }, Files(directory));
             Assert.Equal(new[] { Path.Combine(directory, ".svn") }, Directory.GetDirectories(directory));
+
+            // A directory typed with a trailing separator keeps its root .svn folder too
+            string typed_directory = Path.Combine(root_directory, "typed") + Path.DirectorySeparatorChar;
+            MakeWorkingCopy(typed_directory);
+            Run("-removeallbutrootsvn", typed_directory);
+            Assert.Equal(new[] { ".svn/text-base/a.txt.svn-base", ".svn/text-base/b.txt.svn-base" }, Files(typed_directory));
         }
 
         [Fact]
@@ -125,9 +131,20 @@ namespace SVNCleaner.Tests
                 string[] messages = File.ReadAllLines(log_file).Where(line => line.StartsWith("Message: ")).ToArray();
                 Assert.Equal(2, messages.Length);
                 Assert.All(messages, message => Assert.Contains(Path.Combine(root_directory, ".svn", "text-base"), message));
+
+                // A log that can't be written leaves the error on the console, with no crash
+                File.Delete(log_file);
+                Directory.CreateDirectory(log_file);
+                string output = Run("-removerepofiles", root_directory);
+                Assert.Contains("The action failed: Could not find a part of the path", output);
+                Assert.Contains("The error log couldn't be written", output);
             }
             finally
             {
+                if (Directory.Exists(log_file))
+                {
+                    Directory.Delete(log_file);
+                }
                 File.Delete(log_file);
             }
         }
